@@ -1,0 +1,7 @@
+using HtmlAgilityPack;
+
+
+namespace Links.engines
+{
+    public delegate string[] GetLinksDelegate(string html);
+}

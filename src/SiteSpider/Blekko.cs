@@ -1,0 +1,14 @@
+using HtmlAgilityPack;
+using Microsoft.Win32;
+using System.Security.Cryptography;
+
+namespace SiteSpider
+{
+    class Blekko
+    {
+        public Blekko()
+        {
+
+        }
+    }
+}
