@@ -454,7 +454,7 @@ namespace Links
 
         public List<String> retrievedUrls;
 
-        public UrlEntry(string url, int number)
+        public UrlEntry(string url, int number = 0)
         {
             this.url = url;
             this.number = number;
@@ -485,7 +485,7 @@ namespace Links
         /// </summary>
         public Links.engines.GetLinksDelegate parserMethod;
 
-        public SearchURL(string url, Links.engines.GetLinksDelegate parserMethod)
+        public SearchURL(string url, Links.engines.GetLinksDelegate parserMethod = null)
         {
             this.parserMethod = parserMethod;
             this.url = url;
