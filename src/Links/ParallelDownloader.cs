@@ -36,6 +36,7 @@ namespace Links
             this.engines.Add(new Google(url, proxy, info, urls, limit));
             this.engines.Add(new Exalead(url, proxy, info, urls, limit));
             this.engines.Add(new Alexa(url, proxy, info, urls, limit));
+            this.engines.Add(new SiteSpider.Icerock(url, proxy, info, urls, limit));
         }
         public void processUrl()
         {
