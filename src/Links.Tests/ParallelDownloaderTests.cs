@@ -1,0 +1,26 @@
+using Links.engines;
+using NUnit.Framework;
+
+namespace Links.Tests
+{
+    public class ParallelDownloaderTests
+    {
+        [Test]
+        public void EveryEngineGathersTheLinksOfAnAddressIcerocketIncluded()
+        {
+            using (new StubWeb(5))
+            {
+                var info = new InfoEntry();
+                var downloader = new ParallelDownloader(new UrlEntry("shop.example", 3), new Proxy(new Settings(1, 30, 3, 100, false)), 1, info, 100);
+
+                downloader.processUrl();
+
+                Assert.AreEqual(18, info.Icerocket);
+                Assert.AreEqual(18, info.Exalead);
+                Assert.AreEqual(6, info.Alexa);
+                Assert.AreEqual(13 * 18, info.Google);
+                CollectionAssert.AreEquivalent(StubWeb.Expected("shop.example"), StubWeb.Results(3));
+            }
+        }
+    }
+}
