@@ -54,9 +54,11 @@ namespace Links
             dataGridView = info;
             regHandler = Registry.CurrentUser.CreateSubKey("Software\\BriviRio\\SeoDecompiler\\");
 
-            // processUrl indexes these thirty records by an address's number, which therefore must
-            // stay below 30.
-            infoRecords = new InfoEntry[30];
+            readInputFile(filename);
+
+            // processUrl indexes these records by an address's number: thirty of them, or one per
+            // address when there are more.
+            infoRecords = new InfoEntry[Math.Max(30, urls.Count)];
 
             for (int i = 0; i < infoRecords.Count(); i++)
             {
@@ -64,7 +66,6 @@ namespace Links
                 infoRecords[i].ThreadID = i+1;
             }
 
-            readInputFile(filename);
             init();
 
         }
@@ -101,6 +102,7 @@ namespace Links
 
                 urls.Add(url);
             }
+            sr.Close();
 
             urlsFileName = filename;
         }
@@ -190,7 +192,7 @@ private void processUrl(UrlEntry url, int id)
                 linksProcessed[url] = true;
                 linksProcessedCount = linksProcessed.Count;
 
-                status.Text = linksProcessedCount+" of "+totalUrlsCount+" are processed.";
+                status.Owner.BeginInvoke((Action)(() => status.Text = linksProcessedCount+" of "+totalUrlsCount+" are processed."));
 
                 if (linksProcessedCount % 10 == 0)
                     regHandler.SetValue("seolink1", linksProcessedCount);
