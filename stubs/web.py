@@ -55,7 +55,7 @@ def google(index, query):
     raw = query.get('q', [''])[0]
     pages = linking_pages(index, searched_address(raw))
     start = int(query.get('start', ['0'])[0])
-    body = '<a class="gb1" href="/">Search</a>'
+    body = ''
     if not pages:
         body += '<p>Your search - %s - did not match any documents.</p>' % html.escape(raw)
     for page in pages[start:start + 10]:

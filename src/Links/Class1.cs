@@ -345,15 +345,15 @@ namespace Links
                 try
                 {
                     // Anchors whose class is exactly "fl" are taken as links to more result pages;
-                    // SelectNodes returns null when no anchor has a class, so ToList throws here.
-                    nextPages = hdoc.DocumentNode.SelectNodes("//a[@class]").Where(c => c.Attributes["class"].Value == "fl").ToList();
+                    // SelectNodes returns null when no anchor has a class, which means none.
+                    nextPages = (hdoc.DocumentNode.SelectNodes("//a[@class]") ?? new HtmlNodeCollection(null)).Where(c => c.Attributes["class"].Value == "fl").ToList();
 
                     if (nextPages.Count() != 0)
                     {
                         Regex r = new Regex(@"(http://www.google\..*?)/");
                         var m = r.Match(url.url);
 
-                        foreach (HtmlNode node in nextPages.Where(c => c.Attributes["href"].Value.StartsWith("/search")))
+                        foreach (HtmlNode node in nextPages.Where(c => c.GetAttributeValue("href", "").StartsWith("/search")))
                         {
                             // DeEntitize turns entities such as &amp; in the href back into plain
                             // characters before the page is queued.
