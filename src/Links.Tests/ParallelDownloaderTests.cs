@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Links.engines;
 using NUnit.Framework;
 
@@ -20,6 +21,18 @@ namespace Links.Tests
                 Assert.AreEqual(6, info.Alexa);
                 Assert.AreEqual(13 * 18, info.Google);
                 CollectionAssert.AreEquivalent(StubWeb.Expected("shop.example"), StubWeb.Results(3));
+            }
+        }
+
+        [Test]
+        public void AlexaSearchesTheDomainOfASecureAddress()
+        {
+            using (new StubWeb(5))
+            {
+                var info = new InfoEntry();
+                new Alexa(new UrlEntry("https://shop.example"), new Proxy(new Settings(1, 30, 3, 100, false)), info, new HashSet<string>(), 100).start();
+
+                Assert.AreEqual(6, info.Alexa);
             }
         }
     }

@@ -103,6 +103,7 @@ namespace Links
         {
             string url = this.url.url;
             if (url.StartsWith("http://")) url = url.Substring("http://".Length);
+            if (url.StartsWith("https://")) url = url.Substring("https://".Length);
             if (url.StartsWith("www.")) url = url.Substring("www.".Length);
 
             string pattern = @"http://www.alexa.com/site/linksin;-PAGE-/" + Uri.EscapeUriString(url);
