@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Links.engines;
 using NUnit.Framework;
 
@@ -33,6 +34,20 @@ namespace Links.Tests
                 new Alexa(new UrlEntry("https://shop.example"), new Proxy(new Settings(1, 30, 3, 100, false)), info, new HashSet<string>(), 100).start();
 
                 Assert.AreEqual(6, info.Alexa);
+            }
+        }
+
+        [Test]
+        public void IcerocketGivesUpAPageThatNeverComesBackWhole()
+        {
+            using (new StubWeb(5))
+            {
+                var info = new InfoEntry();
+                var icerock = new SiteSpider.Icerock(new UrlEntry("news.example"), new Proxy(new Settings(1, 30, 3, 100, false)), info, new HashSet<string>(), 100);
+                icerock.urls = new List<SearchURL> { new SearchURL("http://www.google.com/search?q=news.example") };
+
+                Assert.IsTrue(Task.Run(() => icerock.start()).Wait(60000));
+                Assert.AreEqual(26, info.Retries);
             }
         }
     }

@@ -68,6 +68,12 @@ namespace SiteSpider
                     url = getFreeURL();
                     continue;
                 }
+                if (url.retries > max_atemps_to_retrieve)
+                {
+                    url.status = "finished";
+                    url = getFreeURL();
+                    continue;
+                }
                 if (all_links.Count > urlsLimit) return;
                 string html = HTML.getHtml(new UrlEntry(url.url), proxy, info);
                 if (!html.StartsWith(@"<!DOCTYPE") || !html.EndsWith("</html>"))
