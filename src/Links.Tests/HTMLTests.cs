@@ -2,6 +2,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Links.engines;
 using NUnit.Framework;
@@ -39,6 +41,24 @@ namespace Links.Tests
 
                 Assert.AreEqual(1, used.Take(20).Distinct().Count());
                 Assert.AreNotEqual(used[0], used[20]);
+            }
+        }
+
+        [Test]
+        public void TheProxyListIsAskedForAgainUntilItsServerAnswers()
+        {
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
+            var loading = Task.Run(() => new Proxy(new Settings(1, 30, 3, 100, false)));
+            Thread.Sleep(2000);
+
+            using (var web = new StubWeb(1, port: port))
+            {
+                Assert.IsTrue(loading.Wait(30000));
+                Assert.AreEqual("127.0.0.1:" + web.ProxyPorts[0], loading.Result.getAvailableProxy(0).url);
             }
         }
 

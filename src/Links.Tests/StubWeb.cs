@@ -21,9 +21,9 @@ namespace Links.Tests
         private Process process;
         public int[] ProxyPorts;
 
-        public StubWeb(int proxies, string user = "", string password = "")
+        public StubWeb(int proxies, string user = "", string password = "", int port = 0)
         {
-            string args = "\"" + Path.Combine(Root, "stubs", "web.py") + "\" --port 0 --proxies " + proxies;
+            string args = "\"" + Path.Combine(Root, "stubs", "web.py") + "\" --port " + port + " --proxies " + proxies;
             if (user != "")
                 args += " --user " + user + " --password " + password;
 

@@ -48,11 +48,7 @@ namespace Links.engines
             {
                 StringBuilder sb = new StringBuilder();
                 byte[] buff = new byte[8192];
-                HttpWebRequest request = (HttpWebRequest)
-                    WebRequest.Create("http://tools.brivirio.com/proxy-list.php");
-
                 HttpWebResponse resp = null;
-                request.Timeout = 5000;
 
                 //Check if ws alive
                 bool again = false;
@@ -62,6 +58,9 @@ namespace Links.engines
                 {
                     try
                     {
+                        HttpWebRequest request = (HttpWebRequest)
+                            WebRequest.Create("http://tools.brivirio.com/proxy-list.php");
+                        request.Timeout = 5000;
                         resp = (HttpWebResponse)request.GetResponse();
                         again = false;
                     }
@@ -71,6 +70,7 @@ namespace Links.engines
                         {
                             regHandler.SetValue("proxyfailed", 1);
                             System.Windows.Forms.Application.Exit();
+                            return;
                         }
                         again = true;
                     }
@@ -90,6 +90,7 @@ namespace Links.engines
                     }
                 }
                 while (count > 0); // any more data to read?
+                resp.Close();
                 sb.Replace("<li>", "");
                 string[] strings = sb.ToString().Split(new string[] { "</li>" }, StringSplitOptions.RemoveEmptyEntries);
                 int length = strings.Count();
@@ -120,6 +121,7 @@ namespace Links.engines
                     this.proxies.Add(p);
                 }
             }
+            reader.Close();
             
         }
         public ProxyEntry getAvailableProxy(int id)
