@@ -20,6 +20,18 @@ namespace Links.Tests
             return new Proxy(new Settings(1, 30, 3, 100, true));
         }
 
+        /// <summary>
+        /// A port that nothing listens on.
+        /// </summary>
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         [TearDown]
         public void RemovePrivateList()
         {
@@ -47,10 +59,7 @@ namespace Links.Tests
         [Test]
         public void TheProxyListIsAskedForAgainUntilItsServerAnswers()
         {
-            var closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
-            closed.Stop();
+            int port = FreePort();
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
             var loading = Task.Run(() => new Proxy(new Settings(1, 30, 3, 100, false)));
             Thread.Sleep(2000);
@@ -79,10 +88,7 @@ namespace Links.Tests
         [Test]
         public void AProxyThatRefusesConnectionsIsDropped()
         {
-            var closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            string dead = "127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port;
-            closed.Stop();
+            string dead = "127.0.0.1:" + FreePort();
 
             using (var web = new StubWeb(1))
             {

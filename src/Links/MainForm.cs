@@ -20,8 +20,8 @@ namespace Links
 
         private void MainForm_Shown(object sender, EventArgs e)
         {
-            // Main's constructor fetches the proxy list and may end the program through
-            // Application.Exit, which works only off the UI thread.
+            // Main's constructor fetches the proxy list, which may take minutes and end the program
+            // through Application.Exit, so Main runs off the UI thread and sets the label through it.
             Task.Factory.StartNew(() =>
             {
                 main = new Main(fileName, settings, statusLabel, dataGridView);
