@@ -31,7 +31,7 @@ namespace Links.engines
 
         public ProxyEntry currentWorkingProxy
         {
-            set {alive[value.url] = value; }
+            set { lock (alive) alive[value.url] = value; }
         }
 
         public Proxy(Settings settings)
@@ -132,7 +132,10 @@ namespace Links.engines
             if (!settings.privateProxy)
                 if (alive.Count != 0)
                 {
-                    ProxyEntry pe = alive.Where(c => c.Value.processedLinksCount < urlsQuotaPerProxy && c.Value.isAlive && !c.Value.isBusy).FirstOrDefault().Value;
+                    ProxyEntry pe;
+                    // Fetches on other addresses' tasks add to alive while this one reads it.
+                    lock (alive)
+                        pe = alive.Where(c => c.Value.processedLinksCount < urlsQuotaPerProxy && c.Value.isAlive && !c.Value.isBusy).FirstOrDefault().Value;
                     if (pe != null) return pe;
                }
 
