@@ -95,7 +95,7 @@ namespace Links
             {
                 url = urls.Where(c => c.status == "downloading").FirstOrDefault();
                 if (url != null)
-                    if (url.retries > 25) return null;
+                    if (url.retries > max_atemps_to_retrieve) return null;
             }
             return url;
         }

@@ -217,7 +217,7 @@ namespace Links
         /// <summary>
         /// Returns the first free entry of urls after switching it to downloading, or else the
         /// first entry already downloading so it can be retried; null when none is left or that
-        /// entry has more than 25 retries.
+        /// entry has more than max_atemps_to_retrieve retries.
         /// </summary>
         private SearchURL getFreeURL()
         {
@@ -236,7 +236,7 @@ namespace Links
                 url = this.urls.Where(c => c.status == "downloading").FirstOrDefault();
 
                 if (url != null)
-                    if (url.retries > 25)
+                    if (url.retries > max_atemps_to_retrieve)
                         return null;
 
             }
@@ -264,7 +264,7 @@ namespace Links
                 url = this.searchUrls.Where(c => c.status == "downloading").FirstOrDefault();
 
                 if (url != null)
-                    if (url.retries > 25)
+                    if (url.retries > max_atemps_to_retrieve)
                         return null;
 
             }
@@ -648,7 +648,7 @@ namespace Links
                 url = this.urls.Where(c => c.status == "downloading").FirstOrDefault();
 
                 if (url != null)                
-                    if (url.retries > 25)
+                    if (url.retries > max_atemps_to_retrieve)
                         return null;
                     
             }

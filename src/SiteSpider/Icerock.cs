@@ -123,7 +123,7 @@ namespace SiteSpider
             {
                 url = urls.Where(c => c.status == "downloading").FirstOrDefault();
                 if(url!=null)
-                if (url.retries > 25) return null;
+                if (url.retries > max_atemps_to_retrieve) return null;
             }
             return url;
         }
@@ -140,7 +140,7 @@ namespace SiteSpider
             {
                 url = searchUrls.Where(c => c.status == "downloading").FirstOrDefault();
                 if (url != null)
-                if (url.retries > 25) return null;
+                if (url.retries > max_atemps_to_retrieve) return null;
             }
             return url;
         }
