@@ -74,7 +74,7 @@ namespace Links
         {
             DateTime t1 = DateTime.Now;
 
-            saveFile();
+            waitForAnyTask();
 
             TimeSpan t2 = DateTime.Now.Subtract(t1);
 
@@ -200,7 +200,7 @@ private void processUrl(UrlEntry url, int id)
         }
 
 
-        private void saveFile()
+        private void waitForAnyTask()
         {
 
             // Task.WaitAny returns as soon as the first task completes, not when all have.

@@ -56,12 +56,12 @@ namespace Links
         }
         private void download()
         {
-            var localThreads = engines.Where(c => c.status == "ready").ToList();
-            while (localThreads.Count != 0)
+            var readyEngines = engines.Where(c => c.status == "ready").ToList();
+            while (readyEngines.Count != 0)
             {
-                Engine engine = localThreads.First();
+                Engine engine = readyEngines.First();
                 engine.start();
-                localThreads = engines.Where(c => c.status == "ready").ToList();
+                readyEngines = engines.Where(c => c.status == "ready").ToList();
             }
             Console.WriteLine(url.url+" Thread out");
         }

@@ -82,7 +82,7 @@ namespace SiteSpider
                     url.retries++;
                     continue;
                 }
-                string[] links = getLinksExalead(html);
+                string[] links = getLinksIcerocket(html);
                 if (links.Count() == 0)
                 {
                     info.Retries++;
@@ -153,7 +153,7 @@ namespace SiteSpider
                 urls.Add(new SearchURL(pattern.Replace("-PAGE-", i.ToString())));
             }
         }
-        private string[] getLinksExalead(string html)
+        private string[] getLinksIcerocket(string html)
         {
             List<string> links = new List<string>();
             string link_pattern = @"<a class=""main_link"" href=""([^""]+)""";

@@ -22,7 +22,7 @@ namespace Links.engines
         private Random rand = new Random();
 
         private int deadLockVal = 0;
-        private int threadPointer = 0;
+        private int emptyListCount = 0;
 
         private int urlsQuotaPerProxy = 20;
 
@@ -142,11 +142,11 @@ namespace Links.engines
             ProxyEntry[] ret = (from c in proxies where c.isAlive && c.processedLinksCount < urlsQuotaPerProxy select c).ToArray();
             if (ret.Length == 0)
             {
-                Interlocked.Increment(ref threadPointer);
-                if (threadPointer == 10)
+                Interlocked.Increment(ref emptyListCount);
+                if (emptyListCount == 10)
                 {
                     Task.Factory.StartNew(() => updateProxyList());
-                    threadPointer = 0;
+                    emptyListCount = 0;
                 }
             }
             while (ret.Count() == 0)
