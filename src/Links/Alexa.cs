@@ -85,8 +85,7 @@ namespace Links
         }
         private SearchURL getFreeURL()
         {
-            SearchURL url = null;
-            url = urls.Where(c => c.status == "free").FirstOrDefault();
+            SearchURL url = urls.Where(c => c.status == "free").FirstOrDefault();
             if (url != null)
             {
                 url.status = "downloading";

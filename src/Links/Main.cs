@@ -72,15 +72,7 @@ namespace Links
 
         public void start()
         {
-            DateTime t1 = DateTime.Now;
-
             waitForAnyTask();
-
-            TimeSpan t2 = DateTime.Now.Subtract(t1);
-
-            // Pads to two digits: 65 seconds elapsed gives "01" and "05".
-            string minutes = t2.Minutes < 10 ? "0" + t2.Minutes.ToString() : t2.Minutes.ToString();
-            string seconds = t2.Seconds < 10 ? "0" + t2.Seconds.ToString() : t2.Seconds.ToString();
         }
         private void readInputFile(String filename)
         {
@@ -149,13 +141,9 @@ namespace Links
 
                 if (count != 0)
                 {
-                    url = null;
-
                     url = res.First();
                     url.status = "processing";
                 }
-                else
-                    url = null;
             }
 
             if (url != null)

@@ -221,9 +221,7 @@ namespace Links
         /// </summary>
         private SearchURL getFreeURL()
         {
-            SearchURL url = null;
-
-            url = this.urls.Where(c => c.status == "free").FirstOrDefault();
+            SearchURL url = this.urls.Where(c => c.status == "free").FirstOrDefault();
 
             if (url != null)
             {
@@ -249,9 +247,7 @@ namespace Links
         /// </summary>
         public SearchURL getFreeSearchUrl()
         {
-            SearchURL url = null;
-
-            url = this.searchUrls.Where(c => c.status == "free").FirstOrDefault();
+            SearchURL url = this.searchUrls.Where(c => c.status == "free").FirstOrDefault();
 
             if (url != null)
             {
@@ -633,9 +629,7 @@ namespace Links
         /// </summary>
         private SearchURL getFreeURL()
         {
-            SearchURL url = null;
-
-            url = this.urls.Where(c => c.status == "free").FirstOrDefault();
+            SearchURL url = this.urls.Where(c => c.status == "free").FirstOrDefault();
 
             if (url != null)
             {
@@ -662,9 +656,8 @@ namespace Links
         /// </summary>
         public override void getPageLinks()
         {
-            string host = this.url.url;
             // EscapeUriString escapes characters such as spaces in the address before it enters q.
-            string pageUrl = "http://www.exalead.com/search/web/results/?q=" + System.Uri.EscapeUriString(host) + "&elements_per_page=15&start_index=-INDEX-";
+            string pageUrl = "http://www.exalead.com/search/web/results/?q=" + System.Uri.EscapeUriString(this.url.url) + "&elements_per_page=15&start_index=-INDEX-";
 
             for (int i = 0; i < this.urlsLimit; i+=15)
             {

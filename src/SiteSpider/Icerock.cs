@@ -115,8 +115,7 @@ namespace SiteSpider
         }
         private SearchURL getFreeURL()
         {
-            SearchURL url = null;
-            url = urls.Where(c => c.status == "free").FirstOrDefault();
+            SearchURL url = urls.Where(c => c.status == "free").FirstOrDefault();
             
             if (url != null) url.status = "downloading";
             else
@@ -146,8 +145,7 @@ namespace SiteSpider
         }
         public override void getPageLinks()
         {
-            string url = this.url.url;
-            string pattern = "http://www.icerocket.com/search?p=-PAGE-&q=" + Uri.EscapeUriString(url);
+            string pattern = "http://www.icerocket.com/search?p=-PAGE-&q=" + Uri.EscapeUriString(this.url.url);
             for (int i = 0; i < 100; ++i)
             {
                 urls.Add(new SearchURL(pattern.Replace("-PAGE-", i.ToString())));
