@@ -40,7 +40,7 @@ namespace Links
     /// </summary>
     class Google: Links.engines.Engine
     {
-        Microsoft.Win32.RegistryKey regHandler;
+        RegistryKey regHandler;
         InfoEntry info;
 
         private UrlEntry url { get; set; }
@@ -69,7 +69,7 @@ namespace Links
         /// The constructor replaces this with the caller's set, so found links land there and a
         /// repeated link string is stored once.
         /// </summary>
-        public System.Collections.Generic.HashSet<String> all_links = new System.Collections.Generic.HashSet<string>();
+        public HashSet<String> all_links = new HashSet<string>();
 
         /// <summary>
         /// Follow-up result pages found through pagination links; start deduplicates and downloads
@@ -77,7 +77,7 @@ namespace Links
         /// </summary>
         public List<SearchURL> urls = new List<SearchURL>();
 
-        public Google(UrlEntry url, Links.engines.Proxy proxy, InfoEntry info, System.Collections.Generic.HashSet<String> urls, int limit)
+        public Google(UrlEntry url, Links.engines.Proxy proxy, InfoEntry info, HashSet<String> urls, int limit)
         {
             this.info = info;
             this.urlsLimit = limit;
@@ -496,7 +496,7 @@ namespace Links
     /// </summary>
     class Exalead : Links.engines.Engine
     {
-        Microsoft.Win32.RegistryKey regHandler;
+        RegistryKey regHandler;
         InfoEntry info;
 
         private UrlEntry url { get; set; }
@@ -508,11 +508,11 @@ namespace Links
         int max_atemps_to_retrieve =25;
         Random r = new Random();
 
-        public System.Collections.Generic.HashSet<String> all_links = new System.Collections.Generic.HashSet<string>();
+        public HashSet<String> all_links = new HashSet<string>();
 
         public List<SearchURL> urls = new List<SearchURL>();
 
-        public Exalead(UrlEntry url, Links.engines.Proxy proxy, InfoEntry info, System.Collections.Generic.HashSet<String> urls, int limit)
+        public Exalead(UrlEntry url, Links.engines.Proxy proxy, InfoEntry info, HashSet<String> urls, int limit)
         {
             this.info = info;
             this.urlsLimit = limit;
@@ -657,7 +657,7 @@ namespace Links
         public override void getPageLinks()
         {
             // EscapeUriString escapes characters such as spaces in the address before it enters q.
-            string pageUrl = "http://www.exalead.com/search/web/results/?q=" + System.Uri.EscapeUriString(this.url.url) + "&elements_per_page=15&start_index=-INDEX-";
+            string pageUrl = "http://www.exalead.com/search/web/results/?q=" + Uri.EscapeUriString(this.url.url) + "&elements_per_page=15&start_index=-INDEX-";
 
             for (int i = 0; i < this.urlsLimit; i+=15)
             {

@@ -127,7 +127,7 @@ namespace Links.engines
         public ProxyEntry getAvailableProxy(int id)
         {
             if (settings.privateProxy)
-                System.Threading.Thread.Sleep(600);
+                Thread.Sleep(600);
 
             if (!settings.privateProxy)
                 if (alive.Count != 0)
@@ -173,7 +173,7 @@ namespace Links.engines
                 Interlocked.Increment(ref deadLockVal);
                 
                 ret = (from c in proxies where c.isAlive && c.processedLinksCount < urlsQuotaPerProxy select c).ToArray();
-                System.Threading.Thread.Sleep(500);
+                Thread.Sleep(500);
             }
             return ret[rand.Next(ret.Count())];
         }
