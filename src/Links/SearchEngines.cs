@@ -357,7 +357,7 @@ namespace Links
                         }
                     }
                 }
-                catch (Exception e) { continue; }
+                catch (Exception) { continue; }
 
                 url.status = "finished";
 
@@ -428,7 +428,7 @@ namespace Links
                     }
                 }
             }
-            catch (Exception e) { return links.ToArray(); }
+            catch (Exception) { return links.ToArray(); }
 
             return links.ToArray();
         }
